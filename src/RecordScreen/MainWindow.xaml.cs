@@ -11,9 +11,9 @@ namespace RecordScreen
     {
         /// <summary>
         /// Chooses which server the constructor connects to; true uses the local loopback address,
-        /// false the fixed remote address.
+        /// false the fixed remote address. Set by the environment variable RECORDSCREEN_TEST=1.
         /// </summary>
-        private readonly bool _isTest = false;
+        private readonly bool _isTest = System.Environment.GetEnvironmentVariable("RECORDSCREEN_TEST") == "1";
         public MainWindow()
         {
             InitializeComponent();
