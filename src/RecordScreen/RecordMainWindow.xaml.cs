@@ -86,8 +86,8 @@ namespace RecordScreen
         }
 
         /// <summary>
-        /// The select button is disabled before the FFmpeg check and is not re-enabled if the check
-        /// fails and the method returns early.
+        /// The select button is disabled before the FFmpeg check and enabled again if the check or
+        /// the start of FFmpeg fails.
         /// </summary>
         private void BtnStart_Click(object sender, RoutedEventArgs e)
         {
@@ -117,6 +117,7 @@ namespace RecordScreen
             catch
             {
                 System.Windows.MessageBox.Show("未找到FFmpeg，请确保已安装并添加到系统PATH中");
+                btnSelect.IsEnabled = true;
                 return;
             }
 
@@ -176,6 +177,7 @@ namespace RecordScreen
             catch (Exception ex)
             {
                 System.Windows.MessageBox.Show("启动录制失败: " + ex.Message);
+                btnSelect.IsEnabled = true;
             }
         }
 
