@@ -70,6 +70,19 @@ public class ClientTests
     }
 
     [Fact]
+    public void Connect_ServerUnreachable_LeavesClientUnconnectedAndSendHarmless()
+    {
+        TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int closedPort = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+
+        _client.Connect("127.0.0.1", closedPort);
+        Assert.False(_client.IsConnected);
+        _client.SendMsg(MSGTYPE.Heartbeat, new byte[0]);
+    }
+
+    [Fact]
     public void Receive_FramesArrivingTogetherOrInPieces_AreHandedOnWhole()
     {
         TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
