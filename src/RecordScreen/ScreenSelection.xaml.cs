@@ -113,13 +113,16 @@ namespace RecordScreen
                 _isDragging = false;
                 ReleaseMouseCapture();
 
-                double x = Canvas.GetLeft(SelectionRect);
-                double y = Canvas.GetTop(SelectionRect);
-                // Rounds odd sizes up to even for yuv420p encoding, e.g. 301 becomes 302. A
-                // fractional size such as 300.5 is odd under % 2 and becomes 301.5, so it is still
-                // not even.
-                double width = SelectionRect.Width % 2 == 0 ? SelectionRect.Width : (SelectionRect.Width + 1);
-                double height = SelectionRect.Height % 2 == 0 ? SelectionRect.Height : (SelectionRect.Height + 1);
+                // FFmpeg's gdigrab takes whole screen pixels, so the selection in WPF units is
+                // scaled by the display's DPI and rounded.
+                DpiScale dpi = VisualTreeHelper.GetDpi(this);
+                double x = Math.Round(Canvas.GetLeft(SelectionRect) * dpi.DpiScaleX);
+                double y = Math.Round(Canvas.GetTop(SelectionRect) * dpi.DpiScaleY);
+                double pixelWidth = Math.Round(SelectionRect.Width * dpi.DpiScaleX);
+                double pixelHeight = Math.Round(SelectionRect.Height * dpi.DpiScaleY);
+                // Rounds odd sizes up to even for yuv420p encoding, e.g. 301 becomes 302.
+                double width = pixelWidth % 2 == 0 ? pixelWidth : (pixelWidth + 1);
+                double height = pixelHeight % 2 == 0 ? pixelHeight : (pixelHeight + 1);
                 AppManager.Instance.RectArea = new Rect(x, y, width, height);
 
                 // Setting RectArea must happen before this call, since OnSelectAreaOver validates
