@@ -100,7 +100,7 @@ namespace RecordScreen
             {
                 // Runs "ffmpeg -version" from the bundled libs folder only to see whether the
                 // executable can start; any exception counts as FFmpeg missing.
-                Process ffmpegCheck = new Process
+                using Process ffmpegCheck = new Process
                 {
                     StartInfo = new ProcessStartInfo()
                     {
@@ -152,6 +152,7 @@ namespace RecordScreen
             try
             {
                 StringBuilder errorLog = new StringBuilder();
+                ffmpegProcess?.Dispose();
                 ffmpegProcess = new Process() { StartInfo = startInfo };
                 ffmpegProcess.StartInfo.RedirectStandardError = true;
                 // Each stderr line rewrites the whole log file, so the cost of each write grows
@@ -236,9 +237,13 @@ namespace RecordScreen
         {
             if (isRecording && ffmpegProcess != null && !ffmpegProcess.HasExited)
             {
-                // Kill skips FFmpeg's own shutdown, so an MP4 recording in progress when this
-                // window closes may be unreadable.
-                ffmpegProcess.Kill();
+                // "q" lets FFmpeg finish the MP4 as the stop button does; Kill, which would leave
+                // the file unplayable, is only for an FFmpeg that does not exit.
+                ffmpegProcess.StandardInput.WriteLine("q");
+                if (!ffmpegProcess.WaitForExit(5000))
+                {
+                    ffmpegProcess.Kill();
+                }
             }
             base.OnClosed(e);
         }
