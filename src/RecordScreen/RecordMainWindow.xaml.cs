@@ -24,22 +24,24 @@ namespace RecordScreen
         private string outputFilePath = "";
 
         /// <summary>
-        /// 录屏质量参数（值越小画质越高，18 以下基本视觉无损）
+        /// Non-VIP frame rate.
         /// </summary>
-        private const int FRAMERATE_0 = 24;
+        private const int FRAMERATE_NORMAL = 24;
         /// <summary>
+        /// 录屏质量参数（值越小画质越高，18 以下基本视觉无损）
         /// Non-VIP quality: on the x264 CRF scale, 40 is heavy compression.
         /// </summary>
-        private int CRF_0 = 40;
+        private int CRF_NORMAL = 40;
 
         /// <summary>
-        /// 录屏质量参数（值越小画质越高，18 以下基本视觉无损）
+        /// VIP frame rate.
         /// </summary>
-        private int FRAMERATE_1 = 60;
+        private int FRAMERATE_VIP = 60;
         /// <summary>
+        /// 录屏质量参数（值越小画质越高，18 以下基本视觉无损）
         /// VIP quality: CRF 18, used with 60 fps.
         /// </summary>
-        private int CRF_1 = 18;
+        private int CRF_VIP = 18;
 
         private Process ffmpegProcess;
         private bool isRecording = false;
@@ -66,16 +68,16 @@ namespace RecordScreen
             {
                 ActiveArea.Visibility = Visibility.Hidden;
                 VipDate.Text = "VIP有效期至：" + AppManager.Instance.VipOverDate.ToString();
-                _frameRate = FRAMERATE_1;
-                _crf = CRF_1;
+                _frameRate = FRAMERATE_VIP;
+                _crf = CRF_VIP;
             }
             else
             {
                 ActiveArea.Visibility = Visibility.Visible;
                 txtVipInfo.Text = "";
                 VipDate.Text = "右侧扫码购买激活码，激活成为VIP会员，将会享有不限时超高清录取的权利";
-                _frameRate = FRAMERATE_0;
-                _crf = CRF_0;
+                _frameRate = FRAMERATE_NORMAL;
+                _crf = CRF_NORMAL;
             }
         }
 
