@@ -76,8 +76,7 @@ namespace RecordScreen
                 Password = password
             };
 
-            byte[] ret = loginMsg.ToByteArray();
-            AppManager.Instance.CurClient.SendMsg(MSGTYPE.Login, ret);
+            AppManager.Instance.CurClient.SendMsg(MSGTYPE.Login, loginMsg.ToByteArray());
             SetNotice("请求登录中...");
 
             // The whole window stays disabled until LoginResult re-enables it, so a login reply
@@ -112,8 +111,7 @@ namespace RecordScreen
                 MacAddress = MacAddressHelper.GetMacAddress(),
             };
 
-            byte[] ret = registMsg.ToByteArray();
-            AppManager.Instance.CurClient.SendMsg(MSGTYPE.Regist, ret);
+            AppManager.Instance.CurClient.SendMsg(MSGTYPE.Regist, registMsg.ToByteArray());
         }
 
         /// <summary>

@@ -132,10 +132,10 @@ namespace RecordScreen
             string arguments = $"-f gdigrab -framerate {_frameRate} " +
                               $"-offset_x {AppManager.Instance.RectArea.X} -offset_y {AppManager.Instance.RectArea.Y} " +
                               $"-video_size {AppManager.Instance.RectArea.Width}x{AppManager.Instance.RectArea.Height} " +
-                              $"-i desktop " +
+                              "-i desktop " +
 
                              $"-c:v libx264 -crf {_crf} -preset veryfast -pix_fmt yuv420p " +
-                              $"-y \"{outputFilePath}\""; ;
+                              $"-y \"{outputFilePath}\"";
 
             // 配置进程启动信息
             ProcessStartInfo startInfo = new ProcessStartInfo
@@ -215,8 +215,7 @@ namespace RecordScreen
                 Codes = TextBoxActivationCodes.Text,
             };
 
-            byte[] ret = msg.ToByteArray();
-            AppManager.Instance.CurClient.SendMsg(MSGTYPE.Activation, ret);
+            AppManager.Instance.CurClient.SendMsg(MSGTYPE.Activation, msg.ToByteArray());
         }
 
         /// <summary>
